@@ -119,6 +119,10 @@ namespace MigrationImporterService
 				AddStatusMessage($"Imported {importedImageCount} employee image files");
 				AddStatusMessage("FINISHED");
 			}
+			catch (Exception exception)
+			{
+				AddStatusMessage($"ERROR importing legacy data\n{exception}");
+			}
 			finally
 			{
 				TestNotRunning = true;
