@@ -42,12 +42,11 @@ namespace MigrationImporterService
 		public string ImportName { get { return mImportName; } set { mImportName = value; OnPropertyChanged(nameof(ImportName)); } }
 		private string mImportFileDirectoryPath;
 
-		private void AddStatusMessage(string messsage)
+		private void AddStatusMessage(string message)
 		{
-			var theMessage = messsage;
 			Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 			{
-				StatusMessages.Insert(0, theMessage);
+				StatusMessages.Insert(0, message);
 			}));
 		}
 
