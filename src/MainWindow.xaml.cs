@@ -59,7 +59,7 @@ namespace MigrationImporterService
 			}
 			try
 			{
-				var thePath = Path.GetFullPath(ImportName);
+				Path.GetFullPath(ImportName);
 			}
 			catch (Exception)
 			{
@@ -69,12 +69,10 @@ namespace MigrationImporterService
 			var importPreferences = SelectPreferencesFile();
 			if (importPreferences != null)
 			{
-				{
-					TestNotRunning = false;
-					OnPropertyChanged(nameof(TestNotRunning));
-					StatusMessages.Clear();
-					ThreadPool.QueueUserWorkItem(StartImportLegacyData, importPreferences);
-				}
+				TestNotRunning = false;
+				OnPropertyChanged(nameof(TestNotRunning));
+				StatusMessages.Clear();
+				ThreadPool.QueueUserWorkItem(StartImportLegacyData, importPreferences);
 			}
 			else
 			{
