@@ -98,7 +98,7 @@ namespace MigrationImporterService
 				var importDirectoryPath = Path.GetFullPath(Path.Combine("ImportData", ImportName));
 				if (Directory.Exists(importDirectoryPath))
 				{
-					var messageBoxResult = MessageBox.Show(string.Format("Data directory already exists.  Overwrite it?"), "Are you sure?",
+					var messageBoxResult = MessageBox.Show("Data directory already exists.  Overwrite it?", "Are you sure?",
 						MessageBoxButton.OKCancel);
 					if (messageBoxResult != MessageBoxResult.OK)
 					{
