@@ -170,9 +170,9 @@ namespace MigrationImporterService
 			return null;
 		}
 
-		private MigrationLegacyService.Importer ExecuteImport(string dbConnectionString)
+		private Importer ExecuteImport(string dbConnectionString)
 		{
-			var importer = new MigrationLegacyService.Importer();
+			var importer = new Importer();
 			AddStatusMessage("Attempting to open legacy database");
 			try
 			{
