@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -82,8 +81,7 @@ namespace MigrationImporterService
 				using (var reader = XmlReader.Create(dbInfoFile, settings))
 				{
 					var dbInfoSerializer = new XmlSerializer(typeof(Preferences));
-					var dbInfo = (Preferences)dbInfoSerializer.Deserialize(reader);
-					return dbInfo;
+					return (Preferences)dbInfoSerializer.Deserialize(reader);
 				}
 			}
 		}
